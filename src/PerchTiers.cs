@@ -29,6 +29,9 @@ namespace RavenPost
 
         public int CargoHeight => Mathf.Clamp(Height.Value, 1, 10);
 
+        // Flights a perch may send per period; the general setting applies to every tier.
+        public int FlightLimit => Mathf.Max(0, Plugin.MaxFlightsPerPeriod.Value);
+
         public List<KeyValuePair<string, int>> Requirements()
         {
             List<KeyValuePair<string, int>> rows = new List<KeyValuePair<string, int>>();

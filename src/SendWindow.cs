@@ -602,7 +602,7 @@ namespace RavenPost
                 return;
             }
 
-            bool limited = s_perch.FlightsLimited;
+            bool limited = RavenPerch.FlightsLimited;
             // Without a flight limit FlightsLeft is ignored, so the perch is never treated as
             // overfed.
             bool overfed = limited && s_perch.FlightsLeft <= 0;
