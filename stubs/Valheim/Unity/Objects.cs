@@ -530,7 +530,7 @@ namespace UnityEngine
                     return newList;
             }
             Type type = value.GetType();
-            if (type.IsValueType || (type.Attributes & TypeAttributes.Serializable) == 0)
+            if (type.IsValueType || !type.IsDefined(typeof(SerializableAttribute), false))
             {
                 return value;
             }
