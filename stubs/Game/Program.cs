@@ -18,7 +18,7 @@ internal static class Program
         {
             System.Console.Write("> ");
             string line = System.Console.ReadLine();
-            if (System.Console.IsInputRedirected)
+            if (System.Console.IsInputRedirected || line == null)
             {
                 System.Console.WriteLine(line);
             }

@@ -463,7 +463,8 @@ public class ValheimHost
         return TextInput.IsVisible() ? $"Text box \"{Shown(input._topic)}\" (up to {input._limit}): {input._receiver.GetText()}" : null;
     }
 
-    // The windows beside the open container: texts, and buttons as [label] or [label (off)].
+    // The open container's items, then the windows beside it: texts, and buttons as [label]
+    // or [label (off)].
     public List<string> Window()
     {
         List<string> lines = new List<string>();
@@ -471,22 +472,32 @@ public class ValheimHost
         {
             return lines;
         }
+        List<ItemDrop.ItemData> items = OpenInventory()?.GetAllItems() ?? new List<ItemDrop.ItemData>();
+        lines.Add($"{Shown(InventoryGui.instance.CurrentContainer?.m_name)}: {(items.Count == 0 ? "empty" : string.Join(", ", items.Select(i => $"{Name(i)} x{i.m_stack}")))}");
+        // Buttons side by side share a line; a list row (a wide button) has one of its own.
         string buttons = "";
+        Transform row = null;
         foreach (GameObject go in InventoryGui.instance.m_container.gameObject.Tree(false))
         {
             Button button = go.GetComponent<Button>();
             Text text = go.GetComponent<Text>();
-            if (button)
-            {
-                buttons += $"[{Shown(button.GetComponentInChildren<Text>().text)}{(button.interactable ? "" : " (off)")}] ";
-            }
-            else if (text && !go.GetComponentInParent<Button>() && text.text.Length > 0)
+            bool wide = button && ((RectTransform)go.transform).sizeDelta.x >= 200f;
+            if ((text && !go.GetComponentInParent<Button>() && text.text.Length > 0) || wide || (button && go.transform.parent != row))
             {
                 if (buttons.Length > 0)
                 {
                     lines.Add(buttons.TrimEnd());
-                    buttons = "";
                 }
+                buttons = "";
+                row = null;
+            }
+            if (button)
+            {
+                buttons += $"[{Shown(button.GetComponentInChildren<Text>().text)}{(button.interactable ? "" : " (off)")}] ";
+                row = wide ? null : go.transform.parent;
+            }
+            else if (text && !go.GetComponentInParent<Button>() && text.text.Length > 0)
+            {
                 lines.AddRange(Shown(text.text).Split('\n'));
             }
         }
