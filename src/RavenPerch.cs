@@ -541,6 +541,11 @@ namespace RavenPost
             // The delivery goes out before the cargo and draft are cleared; in the other order a
             // failing send would lose the goods.
             RavenNet.SendDelivery(destination.Id, Zdo.m_uid, delivery);
+            RavenHistory.Add(Zdo, new FlightRecord
+            {
+                Sent = true, SentAt = delivery.SentAt, ArriveAt = delivery.ArriveAt, OtherPerch = destination.Name,
+                Player = delivery.FromPlayer, Cargo = RavenHistory.Summarize(cargo), Letter = letterOnly
+            });
             inv.RemoveAll();
             Draft = "";
             if (counted)
@@ -685,6 +690,19 @@ namespace RavenPost
                 {
                     remaining.Add(d);
                     continue;
+                }
+
+                // Logged once per delivery, before its note and stacks move; Notified marks it
+                // for the ticks that retry a delivery kept back for full slots.
+                if (!d.Notified)
+                {
+                    d.Notified = true;
+                    changed = true;
+                    RavenHistory.Add(Zdo, new FlightRecord
+                    {
+                        Sent = false, SentAt = d.SentAt, ArriveAt = d.ArriveAt, OtherPerch = d.From, Player = d.FromPlayer,
+                        Cargo = RavenHistory.Summarize(PostOffice.UnpackItems(d.Items).GetAllItems()), Letter = d.HasNote
+                    });
                 }
 
                 // The note goes to the mailbox; the stacks move to the

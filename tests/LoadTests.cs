@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
@@ -19,16 +20,14 @@ namespace RavenPost.Tests
             {
                 Assert.Contains(section, config);
             }
-            foreach (System.Reflection.MethodBase method in new System.Reflection.MethodBase[]
-                     {
-                         AccessTools.Method(typeof(Container), "Awake"), AccessTools.Method(typeof(Container), nameof(Container.GetHoverText)),
-                         AccessTools.Method(typeof(Container), nameof(Container.UseItem)), AccessTools.Method(typeof(Container), nameof(Container.CanBeRemoved)),
-                         AccessTools.Method(typeof(Humanoid), nameof(Humanoid.UseItem)), AccessTools.Method(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip)),
-                         AccessTools.Method(typeof(Game), "Start"),
-                     })
+            MethodBase[] patched =
             {
-                Assert.Contains(Plugin.ModGuid, Harmony.GetPatchInfo(method).Owners);
-            }
+                AccessTools.Method(typeof(Container), "Awake"), AccessTools.Method(typeof(Container), nameof(Container.GetHoverText)),
+                AccessTools.Method(typeof(Container), nameof(Container.UseItem)), AccessTools.Method(typeof(Container), nameof(Container.CanBeRemoved)),
+                AccessTools.Method(typeof(Humanoid), nameof(Humanoid.UseItem)), AccessTools.Method(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.GetTooltip)),
+                AccessTools.Method(typeof(Game), "Start"),
+            };
+            Assert.All(patched, method => Assert.Contains(Plugin.ModGuid, Harmony.GetPatchInfo(method).Owners));
         }
 
         [Fact]
@@ -42,6 +41,23 @@ namespace RavenPost.Tests
             Assert.NotNull(perch.transform.Find("RavenPost_PerchedRaven"));
             Assert.NotNull(RavenFlight.Template);
             Assert.NotNull(ObjectDB.instance.GetItemPrefab(LetterItem.PrefabName));
+            Assert.Single(PieceManager.Instance.Pieces);
+        }
+
+        [Fact]
+        public void NewGameRegistersHandlersAndForgetsTheLeftWorld()
+        {
+            RavenPerch a = Build("A", 0f);
+            Build("B", 100f);
+            Put(a, "Wood", 10);
+            Send(a);
+
+            Host.StartWorld(load: false);
+            Host.Wait(30f);
+            Assert.DoesNotContain("landed", News());
+            long bob = Host.Join("Bob");
+            Host.Receive(bob, "RavenPost_RequestPerches", new byte[0]);
+            Assert.Equal("RavenPost_Perches", Host.SentTo(bob).Single().Method);
         }
     }
 }
