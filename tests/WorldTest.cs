@@ -76,6 +76,7 @@ namespace RavenPost.Tests
         {
             Open(perch);
             Host.Click("Write note");
+            Host.Wait(0.5f);
             Host.Type(note);
             Host.Close();
         }

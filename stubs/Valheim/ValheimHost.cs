@@ -278,11 +278,13 @@ public class ValheimHost
 
     public string Take(string item, int amount) => Move(OpenInventory(), Player ? Player.GetInventory() : null, item, amount);
 
-    // The first shown button of the windows beside the container whose label holds the text.
+    // The first shown button of the windows beside the container whose label is the text, or
+    // else holds it.
     public string Click(string label)
     {
-        Button button = InventoryGui.instance.m_container.GetComponentsInChildren<Button>()
-            .FirstOrDefault(b => Shown(b.GetComponentInChildren<Text>().text).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
+        Button[] shown = InventoryGui.instance.m_container.GetComponentsInChildren<Button>();
+        Button button = shown.FirstOrDefault(b => string.Equals(Shown(b.GetComponentInChildren<Text>().text).Trim(), label, StringComparison.OrdinalIgnoreCase))
+            ?? shown.FirstOrDefault(b => Shown(b.GetComponentInChildren<Text>().text).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
         if (!button)
         {
             return "No button " + label;

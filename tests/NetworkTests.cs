@@ -1,0 +1,107 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace RavenPost.Tests
+{
+    public class NetworkTests : WorldTest
+    {
+        [Fact]
+        public void NoticesForAnOfflinePlayerWaitTenAtMostUntil15sAfterReturn()
+        {
+            RavenPerch a = Build("A", 0f);
+            Build("B", 50f);
+            for (int i = 1; i <= 11; i++)
+            {
+                a.Draft = "Letter " + i;
+                a.Send(Host.Player);
+                Host.Frame();
+            }
+            Host.Logout();
+            Host.Wait(10f);
+            Host.Login("Viking");
+            Host.News();
+            Host.Wait(14f);
+            Assert.DoesNotContain("While you were away", News());
+            Host.Wait(2f);
+            string[] missed = News().Split('\n').Where(l => l.Contains("While you were away: Letter from A has landed at B")).ToArray();
+            Assert.Equal(10, missed.Length);
+        }
+
+        [Fact]
+        public void DeliveriesInFlightWhenTheWorldLoadsGetTheirNotices()
+        {
+            RavenPerch a = Build("A", 0f);
+            Build("B", 300f);
+            Put(a, "Wood", 1);
+            Send(a);
+            File.Delete(ValheimHost.SaveFile);
+            Host.Save();
+            Host.StartWorld(load: true);
+            Host.Wait(62f);
+            Assert.Contains("[TopLeft] Raven from A has landed at B", News());
+        }
+
+        [Fact]
+        public void ServerAnswersAClientsPerchListRequest()
+        {
+            RavenPerch a = Build("A", 0f);
+            Build("B", 100f);
+            long bob = Host.Join("Bob");
+            Host.Receive(bob, "RavenPost_RequestPerches", new byte[0]);
+
+            (string method, byte[] arguments) = Host.SentTo(bob).Single();
+            Assert.Equal("RavenPost_Perches", method);
+            ZPackage list = new ZPackage(arguments).ReadPackage();
+            Assert.Equal(2, list.ReadInt());
+            Assert.Equal(Zdo(a).m_uid, list.ReadZDOID());
+            Assert.Equal("A", list.ReadString());
+            Assert.Equal(Vector3.zero, list.ReadVector3());
+        }
+
+        [Fact]
+        public void RavenToAGonePerchFliesBackAndInboxWritesGoToTheOwner()
+        {
+            RavenPerch a = Build("A", 0f);
+            RavenPerch b = Build("B", 100f);
+            ZDOID gone = Zdo(b).m_uid;
+            long bob = Host.Join("Bob");
+            Host.Look("B");
+            Host.Smash();
+            Delivery delivery = new Delivery { From = "Bob's perch", FromPlayer = "Bob", ArriveAt = PostOffice.Now + 5, Note = "Hi" };
+            Host.Receive(bob, "RavenPost_Deliver", Args(p => { p.Write(gone); p.Write(Zdo(a).m_uid); p.Write(PostOffice.Serialize(delivery)); }));
+            Assert.Equal("Hi", PostOffice.ReadInbox(Zdo(a)).Single().Note);
+            Assert.Contains("-> Bob: RavenPost_Notify(The perch was gone - your raven flew back to A)", News());
+
+            // Bob holds A now: the server hands the write to him; when he no longer does, it comes back.
+            Zdo(a).SetOwner(bob);
+            Host.Receive(bob, "RavenPost_Deliver", Args(p => { p.Write(Zdo(a).m_uid); p.Write(Zdo(a).m_uid); p.Write(PostOffice.Serialize(delivery)); }));
+            (string method, byte[] arguments) = Host.SentTo(bob).Last();
+            Assert.Equal("RavenPost_AddToInbox", method);
+            Host.Receive(bob, method, arguments);
+            Assert.Equal(2, PostOffice.ReadInbox(Zdo(a)).Count);
+        }
+
+        [Fact]
+        public void TakeOffNearbyIsShownAndHidesTheSeatedRaven()
+        {
+            RavenPerch a = Build("A", 0f);
+            long bob = Host.Join("Bob");
+            Host.Receive(bob, "RavenPost_TakeOff", Args(p =>
+            {
+                p.Write(a.SeatPosition);
+                p.Write(new Vector3(500f, 0f, 0f));
+                ZPackage flight = new ZPackage();
+                flight.Write(60f);
+                flight.Write(1f);
+                p.Write(flight);
+            }));
+            Assert.Single(Object.FindObjectsByType<RavenFlight>(FindObjectsSortMode.None));
+            Assert.False(a.transform.Find("RavenPost_PerchedRaven").gameObject.activeSelf);
+            Host.Wait(14f);
+            Assert.True(a.transform.Find("RavenPost_PerchedRaven").gameObject.activeSelf);
+            Assert.Empty(Object.FindObjectsByType<RavenFlight>(FindObjectsSortMode.None));
+        }
+    }
+}
