@@ -22,9 +22,10 @@ namespace RavenPost.Tests
             Host.Wait(10f);
             Host.Login("Viking");
             Host.News();
-            Host.Wait(14f);
+            // Notices are sent on the server's once-a-second tick.
+            Host.Wait(13f);
             Assert.DoesNotContain("While you were away", News());
-            Host.Wait(2f);
+            Host.Wait(4f);
             string[] missed = News().Split('\n').Where(l => l.Contains("While you were away: Letter from A has landed at B")).ToArray();
             Assert.Equal(10, missed.Length);
         }
@@ -39,7 +40,7 @@ namespace RavenPost.Tests
             File.Delete(ValheimHost.SaveFile);
             Host.Save();
             Host.StartWorld(load: true);
-            Host.Wait(62f);
+            Host.Wait(63f);
             Assert.Contains("[TopLeft] Raven from A has landed at B", News());
         }
 

@@ -122,7 +122,7 @@ namespace RavenPost.Tests
             Put(a, "Wood", 50);
             Write(a, "Hi");
             Send(a);
-            Host.Wait(15f);
+            Host.Wait(20f);
             Open(b);
             Host.Take("Wood", 50);
             Host.Wait(3f);

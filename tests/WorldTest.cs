@@ -29,6 +29,7 @@ namespace RavenPost.Tests
         protected WorldTest()
         {
             Host.StartWorld(load: false);
+            Host.Login("Viking");
             Host.Frame();
             Host.News();
         }
