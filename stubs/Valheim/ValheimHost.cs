@@ -147,7 +147,7 @@ public class ValheimHost
     public string Craft(string item)
     {
         Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => Matches(r.m_item.gameObject, r.m_item.m_itemData, item));
-        if (recipe == null)
+        if (recipe == null || !Player)
         {
             return "No recipe for " + item;
         }

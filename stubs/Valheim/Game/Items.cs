@@ -98,8 +98,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
-
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
     public int NrOfItems() => m_inventory.Count;

@@ -141,8 +141,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => _components.OfType<T>().FirstOrDefault();
 
-        public T[] GetComponents<T>() => _components.OfType<T>().ToArray();
-
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -237,10 +235,6 @@ namespace UnityEngine
         }
 
         public Transform root => _parent == null ? this : _parent.root;
-
-        public int childCount => _children.Count;
-
-        public Transform GetChild(int index) => _children[index];
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 

@@ -62,8 +62,6 @@ namespace UnityEngine
         }
 
         public void SetBool(int id, bool value) => _bools[id] = value;
-
-        public bool GetBool(int id) => _bools.TryGetValue(id, out bool value) && value;
     }
 
     public enum TextureFormat { RGBA32 = 4 }
