@@ -20,7 +20,11 @@ namespace RavenPost.Tests
         private static ValheimHost LoadOnce()
         {
             // Every run starts from the default settings.
-            File.Delete(Path.Combine("BepInEx", "config", Plugin.ModGuid + ".cfg"));
+            string config = Path.Combine("BepInEx", "config", Plugin.ModGuid + ".cfg");
+            if (File.Exists(config))
+            {
+                File.Delete(config);
+            }
             ValheimHost host = new ValheimHost();
             host.LoadPlugins(typeof(Plugin).Assembly);
             return host;
