@@ -172,13 +172,6 @@ public class Inventory
         return true;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        bool removed = m_inventory.Remove(item);
-        Changed();
-        return removed;
-    }
-
     public void RemoveAll()
     {
         m_inventory.Clear();
