@@ -62,6 +62,56 @@ namespace RavenPost.Tests
         }
 
         [Fact]
+        public void ClientOffersThePerchesTheServerSent()
+        {
+            long server = Host.StartClient("Server");
+            Host.Frame();
+            RavenPerch a = Build("A", 0f);
+            RavenPerch b = Build("B", 50f);
+            Assert.Contains("Build another perch to send to", Host.Look("A"));
+            Assert.Contains(Host.SentTo(server), s => s.Method == "RavenPost_RequestPerches");
+
+            // The server's list, unsorted; Far is a perch whose ZDO this client doesn't hold.
+            ZDOID far = new ZDOID(server, 7u);
+            ZPackage list = new ZPackage();
+            list.Write(2);
+            list.Write(far);
+            list.Write("Far");
+            list.Write(new Vector3(0f, 0f, 200f));
+            list.Write(Zdo(b).m_uid);
+            list.Write("B");
+            list.Write(b.transform.position);
+            Host.Receive(server, "RavenPost_Perches", Args(p => p.Write(list)));
+            Assert.Contains("To: B (50 m", Host.Look("A"));
+            Host.Key(KeyCode.J);
+            Assert.Contains("To: Far (200 m", Host.Look("A"));
+
+            Put(a, "Wood", 1);
+            Send(a);
+            byte[] deliver = Host.SentTo(server).Last(s => s.Method == "RavenPost_Deliver").Arguments;
+            Assert.Equal(far, new ZPackage(deliver).ReadZDOID());
+        }
+
+        [Fact]
+        public void ServersInboxWriteForTheClientsPerchLandsInItsCargo()
+        {
+            long server = Host.StartClient("Server");
+            Host.Frame();
+            RavenPerch b = Build("B", 0f);
+            Host.Give("Wood", 50);
+            Delivery delivery = new Delivery
+            {
+                From = "Far", FromPlayer = "Bob", ArriveAt = PostOffice.Now + 5,
+                Items = PostOffice.PackItems(Host.Player.GetInventory().GetAllItems())
+            };
+            Host.Receive(server, "RavenPost_AddToInbox", Args(p => { p.Write(Zdo(b).m_uid); p.Write(PostOffice.Serialize(delivery)); }));
+            Assert.Single(PostOffice.ReadInbox(Zdo(b)));
+            Host.Wait(8f);
+            Assert.Empty(PostOffice.ReadInbox(Zdo(b)));
+            Assert.Equal(50, Cargo(b).CountItems("$item_wood"));
+        }
+
+        [Fact]
         public void RavenToAGonePerchFliesBackAndInboxWritesGoToTheOwner()
         {
             RavenPerch a = Build("A", 0f);

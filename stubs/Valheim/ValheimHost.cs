@@ -1,4 +1,5 @@
-// Stand-in for the game program: plays Valheim for one player on a world this process hosts.
+// Stand-in for the game program: plays Valheim for one player on a world this process hosts, or
+// joins as a client of a server that is a peer.
 // It loads plug-ins as BepInEx does, makes the vanilla prefabs and fires Jötunn's
 // OnVanillaPrefabsAvailable, starts the world, runs frames, carries out the player's actions,
 // and saves and loads the world. Other players exist only as peers: what is sent to them is kept.
@@ -78,6 +79,14 @@ public class ValheimHost
             }
         }
         _hudRead = _sentRead = 0;
+    }
+
+    // A fresh world joined as a client of SERVER, a peer: its id is returned. The pieces this
+    // client builds are its own.
+    public long StartClient(string server)
+    {
+        StartWorld(load: false);
+        return ZNet.instance._serverPeer = Join(server);
     }
 
     // Everything of the world goes; plug-ins and prefabs stay.

@@ -1,6 +1,7 @@
 // Stand-in for Valheim's network and world data: ZPackage, ZDOID, ZDO, ZDOMan, ZNetView, ZNet
-// and ZRoutedRpc. This process hosts the world as its server; other players are peers that
-// exist only as names and ids, so a call sent to one of them is recorded for the host to print.
+// and ZRoutedRpc. This process hosts the world as its server, or joins it as a client of a server
+// that is a peer; other players are peers that exist only as names and ids, so a call sent to one
+// of them is recorded for the host to print.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -272,6 +273,8 @@ public class ZNet : MonoBehaviour
     public static ZNet instance { get; private set; }
 
     internal double _time;
+    // The server's peer when this process joined as a client; 0 when it is the server.
+    internal long _serverPeer;
     internal readonly List<ZNetPeer> _peers = new List<ZNetPeer>();
 
     private void Awake()
@@ -279,8 +282,7 @@ public class ZNet : MonoBehaviour
         instance = this;
     }
 
-    // The hosting player is the server.
-    public bool IsServer() => true;
+    public bool IsServer() => _serverPeer == 0L;
 
     public double GetTimeSeconds() => _time;
 
@@ -313,9 +315,9 @@ public class ZRoutedRpc
     public void Register<T, U, V>(string name, Action<long, T, U, V> f)
         => _handlers[name] = (new[] { typeof(T), typeof(U), typeof(V) }, (s, a) => f(s, (T)a[0], (U)a[1], (V)a[2]));
 
-    // Without a target the call goes to the server, which is this process.
+    // Without a target the call goes to the server: this process, or the server's peer.
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
-        => InvokeRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters);
+        => InvokeRoutedRPC(ZNet.instance.IsServer() ? ZDOMan.GetSessionID() : ZNet.instance._serverPeer, methodName, parameters);
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
