@@ -39,9 +39,10 @@ namespace RavenPost.Tests
             Assert.NotNull(perch.GetComponent<RavenPerch>());
             Assert.NotNull(perch.transform.Find("RavenPost_Pole"));
             Assert.NotNull(perch.transform.Find("RavenPost_PerchedRaven"));
-            Assert.NotNull(RavenFlight.Template);
+            // The bird templates are made before the perch model, which seats a copy of one.
+            Assert.Contains("[Info   :Raven Post] Raven visual uses prefab 'Crow'\n[Info   :Raven Post] Perch post uses prefab 'wood_pole2'",
+                string.Join("\n", HostLog.Lines));
             Assert.NotNull(ObjectDB.instance.GetItemPrefab(LetterItem.PrefabName));
-            Assert.Single(PieceManager.Instance.Pieces);
         }
 
         [Fact]

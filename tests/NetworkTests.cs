@@ -135,24 +135,26 @@ namespace RavenPost.Tests
         }
 
         [Fact]
-        public void TakeOffNearbyIsShownAndHidesTheSeatedRaven()
+        public void OthersSeeATakeOffNearbyAndTheSeatedRavenHides()
         {
             RavenPerch a = Build("A", 0f);
+            Build("B", 300f);
             long bob = Host.Join("Bob");
-            Host.Receive(bob, "RavenPost_TakeOff", Args(p =>
-            {
-                p.Write(a.SeatPosition);
-                p.Write(new Vector3(500f, 0f, 0f));
-                ZPackage flight = new ZPackage();
-                flight.Write(60f);
-                flight.Write(1f);
-                p.Write(flight);
-            }));
+            Put(a, "Wood", 1);
+            Send(a);
+            byte[] takeOff = Host.SentTo(bob).Single(s => s.Method == "RavenPost_TakeOff").Arguments;
+            // This player's own flight has gone and the raven is back on its perch.
+            Host.Wait(14f);
+            Assert.Empty(Object.FindObjectsByType<RavenFlight>(FindObjectsSortMode.None));
+
+            // Bob's game gets the same call, as this player's game would get his.
+            Host.Goto(160f, 0f);
+            Host.Receive(bob, "RavenPost_TakeOff", takeOff);
+            Assert.Empty(Object.FindObjectsByType<RavenFlight>(FindObjectsSortMode.None));
+            Host.Goto(0f, 10f);
+            Host.Receive(bob, "RavenPost_TakeOff", takeOff);
             Assert.Single(Object.FindObjectsByType<RavenFlight>(FindObjectsSortMode.None));
             Assert.False(a.transform.Find("RavenPost_PerchedRaven").gameObject.activeSelf);
-            Host.Wait(14f);
-            Assert.True(a.transform.Find("RavenPost_PerchedRaven").gameObject.activeSelf);
-            Assert.Empty(Object.FindObjectsByType<RavenFlight>(FindObjectsSortMode.None));
         }
     }
 }

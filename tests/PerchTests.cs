@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -7,11 +8,16 @@ namespace RavenPost.Tests
     public class PerchTests : WorldTest
     {
         [Fact]
-        public void NewPerchJoinsEveryOtherPerchsDestinations()
+        public void NewPerchJoinsEveryOtherPerchsDestinationsAndTheFirstChecksTierItems()
         {
+            Set(PerchTiers.Get(1).Cost, "Bronze:5,Brnze:2");
+            // As in a new game session, where the first perch that wakes checks the tiers' items.
+            typeof(RavenPerch).GetField("s_validatedTiers", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             RavenPerch a = Build("A", 0f);
+            Assert.Contains("[Warning:Raven Post] Bronze Perch: unknown upgrade item(s) Brnze", News());
             Assert.Empty(a.Destinations());
             RavenPerch b = Build("B", 100f);
+            Assert.DoesNotContain("unknown upgrade item", News());
             Assert.Equal("B", a.Destinations().Single().Name);
             Assert.Equal("A", b.Destinations().Single().Name);
         }

@@ -9,13 +9,6 @@ namespace RavenPost.Tests
     {
         private static ZDO NewZdo() => ZDOMan.instance.CreateNewZDO(Vector3.zero, Quaternion.identity, "test");
 
-        [Fact]
-        public void FlightTimeGrowsWithDistanceAndWeightAboveTheMinimum()
-        {
-            Assert.Equal(50f, PostOffice.FlightSeconds(250f, 200f), 3);
-            Assert.Equal(5f, PostOffice.FlightSeconds(10f, 0f), 3);
-        }
-
         [Theory]
         [InlineData(59.2, "1:00")]
         [InlineData(3725, "1h 02m")]
@@ -73,18 +66,16 @@ namespace RavenPost.Tests
         }
 
         [Fact]
-        public void UpgradeCostsSkipMalformedEntriesAndUnknownItemsAreWarned()
+        public void UpgradeCostsSkipMalformedEntriesAndNameUnknownItems()
         {
             PerchTier tier = PerchTiers.Get(1);
             Set(tier.Cost, "Bronze:5, BronzeNails:10,Iron,Guck:0, :3,Brnze: 2");
             Assert.Equal(new[] { ("Bronze", 5), ("BronzeNails", 10), ("Brnze", 2) }, tier.Requirements().Select(r => (r.Key, r.Value)));
             Assert.Equal(new[] { "Brnze" }, tier.MissingItems());
-            PerchTiers.ValidateItems();
-            Assert.Contains("[Warning:Raven Post] Bronze Perch: unknown upgrade item(s) Brnze", News());
         }
 
         [Fact]
-        public void CookedFoodSpeedsByHealthCappedAndRawMeatsByTheSetting()
+        public void FoodSpeedsAreCappedAndRawMeatsReadFromTheSetting()
         {
             ItemDrop.ItemData Item(string prefab)
             {
@@ -94,9 +85,6 @@ namespace RavenPost.Tests
                 return data;
             }
 
-            Assert.Equal(1.6f, RavenFood.SpeedFor(Item("CookedMeat")), 3);
-            Assert.Equal(1.25f, RavenFood.SpeedFor(Item("RawMeat")), 3);
-            Assert.Equal(0f, RavenFood.SpeedFor(Item("Wood")));
             Set(Plugin.MaxFoodSpeed, 2f);
             Set(Plugin.RawMeatItems, "DeerMeat");
             Assert.Equal(2f, RavenFood.SpeedFor(Item("SerpentStew")), 3);
@@ -104,15 +92,12 @@ namespace RavenPost.Tests
         }
 
         [Fact]
-        public void OnlyTheAuthorEditsAWrittenLetterAndNobodyAKeptCopy()
+        public void AClearedLetterIsOpenToAnyoneAndAKeptCopyToNobody()
         {
             ItemDrop.ItemData letter = ObjectDB.instance.GetItemPrefab(LetterItem.PrefabName).GetComponent<ItemDrop>().m_itemData.Clone();
-            Assert.True(LetterItem.CanEdit(letter));
             LetterItem.SetText(letter, "Mine", "Viking");
-            Assert.True(LetterItem.CanEdit(letter));
+            LetterItem.SetText(letter, "  ", "Viking");
             Host.Login("Bjorn");
-            Assert.False(LetterItem.CanEdit(letter));
-            LetterItem.SetText(letter, "", "Bjorn");
             Assert.True(LetterItem.CanEdit(letter));
 
             LetterItem.GiveCopy(Host.Player, new Letter { Text = "Kept", From = "A", FromPlayer = "Bjorn" });

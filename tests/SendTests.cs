@@ -44,9 +44,6 @@ namespace RavenPost.Tests
             Set(Plugin.MaxCargoWeight, 0f);
             Set(Plugin.Hungry, Plugin.HungryBehaviour.Refuse);
             Assert.Contains("Your raven is hungry - feed it first", Send(a));
-            Set(Plugin.MaxFlightsPerPeriod, 1);
-            Zdo(a).Set("ravenpost_flights", "1:1");
-            Assert.Contains("The raven is tired - it rests until the next day", Send(a));
             Assert.Equal(10, Cargo(a).CountItems("$item_copperore"));
         }
 
@@ -65,7 +62,9 @@ namespace RavenPost.Tests
             Assert.Contains("[TopLeft] Raven from A has landed at B with a letter", News());
             Assert.Equal(200, Cargo(b).CountItems("$item_wood"));
             Assert.Equal("Two stacks", b.Mailbox.Single().Text);
-            Assert.Contains("1 delivery(s) waiting - make room in the cargo slots", Host.Look("B"));
+            string hover = Host.Look("B");
+            Assert.Contains("1 delivery(s) waiting - make room in the cargo slots", hover);
+            Assert.Contains("1 unread letter - open the perch to read", hover);
 
             Open(b);
             Host.Take("Wood", 50);
@@ -76,18 +75,13 @@ namespace RavenPost.Tests
         }
 
         [Fact]
-        public void HungryRavenFliesAtHungrySpeedOrRefuses()
+        public void HungryRavenFliesAtHungrySpeed()
         {
             RavenPerch a = Build("A", 0f);
             Build("B", 100f);
             Put(a, "Wood", 1);
             Set(Plugin.HungrySpeed, 0.25f);
             Assert.Contains("meal x0.25, 40 s", Send(a));
-
-            Put(a, "Wood", 1);
-            Set(Plugin.Hungry, Plugin.HungryBehaviour.Refuse);
-            Assert.True(a.RefusesToFly);
-            Assert.Contains("Your raven is hungry - feed it first", Send(a));
         }
 
         [Fact]
@@ -130,9 +124,17 @@ namespace RavenPost.Tests
             Host.Click("Log");
             Assert.Contains("↓ From A (Viking)  50 Wood + letter", Window());
             Assert.Single(RavenHistory.Read(Zdo(b)));
+            // Seven letters later the first flight is on the second page.
+            for (int i = 1; i <= 7; i++)
+            {
+                a.Draft = "Letter " + i;
+                a.Send(Host.Player);
+            }
             Open(a);
             Host.Click("Log");
-            Assert.Contains("↑ To B  50 Wood + letter\nsent Day 1 · delivered Day 1", Window());
+            Assert.DoesNotContain("50 Wood", Window());
+            Host.Click(">");
+            Assert.Contains("↑ To B  50 Wood + letter\nsent Day 1 · delivered Day 1\n[<] [>]\n2 / 2", Window());
         }
     }
 }

@@ -82,11 +82,12 @@ namespace RavenPost.Tests
             Host.Click("Write note");
             Host.Wait(1f);
             Assert.Equal("Text box \"Note to A\" (up to 200): ", Host.TextBox());
-            Host.Type(new string('a', 250));
+            Host.Type("Hello A");
             Host.Wait(0.5f);
-            Assert.Equal(200, b.Draft.Length);
             Assert.Contains("[Send] [Mail (1)] [Perch] [Log]\n[> A  (100 m)]", Window());
-            Assert.Contains("Note: \"aaaa", Window());
+            Assert.Contains("Note: \"Hello A\"", Window());
+            b.Draft = " " + new string('a', 250);
+            Assert.Equal(new string('a', 200), b.Draft);
         }
 
         [Fact]
