@@ -18,9 +18,9 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
 
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum VersionStrictness { Minor }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute

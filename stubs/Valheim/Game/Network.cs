@@ -121,7 +121,6 @@ public class ZDO
     public void Set(string name, byte[] value) => _bytes[Hash(name)] = value;
 
     public Vector3 GetPosition() => _position;
-    public int GetPrefab() => Hash(_prefab);
     public long GetOwner() => _owner;
     public void SetOwner(long uid) => _owner = uid;
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();

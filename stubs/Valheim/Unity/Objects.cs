@@ -10,7 +10,7 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -35,9 +35,6 @@ namespace UnityEngine
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
 
         public override string ToString() => name;
-
-        public static T Instantiate<T>(T original) where T : Object
-            => (T)(Object)Cloner.Clone((GameObject)(Object)original, null, null, null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
             => (T)(Object)Cloner.Clone((GameObject)(Object)original, parent, null, null);
@@ -100,8 +97,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)_components[0];
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => _activeSelf;
 
@@ -211,8 +206,6 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
 
-        public T GetComponentInParent<T>(bool includeInactive = false) => _gameObject.GetComponentInParent<T>(includeInactive);
-
         internal virtual void OnDestroyed()
         {
             _destroyed = true;
@@ -228,15 +221,9 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value);
-        }
+        public Transform parent => _parent;
 
         public Transform root => _parent == null ? this : _parent.root;
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -312,8 +299,6 @@ namespace UnityEngine
             => _invokes.Add(new Invocation { Method = methodName, At = Time.time + time, Repeat = repeatRate });
 
         public void CancelInvoke(string methodName) => _invokes.RemoveAll(i => i.Method == methodName);
-
-        public void CancelInvoke() => _invokes.Clear();
 
         internal void RunInvokes()
         {

@@ -66,7 +66,7 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 = 4 }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear }
 
     public class Texture2D : Object
     {
@@ -75,12 +75,10 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
-            this.height = height;
             _pixels = new Color[width * height];
         }
 
         public int width { get; }
-        public int height { get; }
         public FilterMode filterMode { get; set; }
 
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
@@ -105,11 +103,11 @@ namespace UnityEngine
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
 
-    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum HorizontalWrapMode { Wrap }
 
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum VerticalWrapMode { Truncate }
 
     public class RectTransform : Transform
     {
