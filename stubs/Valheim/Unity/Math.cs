@@ -18,7 +18,6 @@ namespace UnityEngine
 
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
-
     }
 
     public struct Vector3 : IEquatable<Vector3>
