@@ -194,6 +194,14 @@ namespace RavenPost
 
         public static void AppendToInbox(ZDO zdo, Delivery d)
         {
+            // An inbox from a newer format reads as empty; writing the list back would destroy the
+            // deliveries it holds, so it is left untouched.
+            byte[] data = zdo.GetByteArray(InboxKey, null);
+            if (data != null && data.Length > 0 && new ZPackage(data).ReadInt() > InboxVersion)
+            {
+                Plugin.Log.LogWarning("Inbox of '" + GetName(zdo) + "' is from a newer version; the raven from " + d.From + " is not stored.");
+                return;
+            }
             List<Delivery> inbox = ReadInbox(zdo);
             inbox.Add(d);
             WriteInbox(zdo, inbox);

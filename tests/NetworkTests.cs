@@ -132,6 +132,12 @@ namespace RavenPost.Tests
             Assert.Equal("RavenPost_AddToInbox", method);
             Host.Receive(bob, method, arguments);
             Assert.Equal(2, PostOffice.ReadInbox(Zdo(a)).Count);
+
+            // An inbox stored by a newer version is left as it is by the next write.
+            byte[] newer = Args(p => { p.Write(4); p.Write(0); });
+            Zdo(a).Set(PostOffice.InboxKey, newer);
+            Host.Receive(bob, method, arguments);
+            Assert.Equal(newer, Zdo(a).GetByteArray(PostOffice.InboxKey, null));
         }
 
         [Fact]
