@@ -17,7 +17,7 @@ namespace RavenPost
             // Bounds are taken before pole and bird exist, so they cover only the chest.
             Bounds chestBounds = LocalBounds(perch, perch.transform);
             Vector3? poleTop = AddPole(perch, chestBounds);
-            AddBird(perch, poleTop);
+            AddBird(perch, poleTop, chestBounds);
         }
 
         // Stands a vanilla wooden pole on the side of the chest and returns the
@@ -85,7 +85,7 @@ namespace RavenPost
             return new Vector3(bounds.center.x, bounds.max.y, bounds.center.z);
         }
 
-        private static void AddBird(GameObject perch, Vector3? poleTop)
+        private static void AddBird(GameObject perch, Vector3? poleTop, Bounds chestBounds)
         {
             GameObject template = RavenFlight.PerchedTemplate;
             if (!template)
@@ -110,8 +110,7 @@ namespace RavenPost
             }
             else
             {
-                Bounds chest = LocalBounds(perch, perch.transform);
-                target = new Vector3(chest.center.x, chest.max.y, chest.center.z);
+                target = new Vector3(chestBounds.center.x, chestBounds.max.y, chestBounds.center.z);
             }
             // Moves the bird so the bottom centre of its bounds lands on the target point.
             bird.transform.localPosition = target - new Vector3(fit.center.x, fit.min.y, fit.center.z);
