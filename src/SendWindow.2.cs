@@ -614,6 +614,12 @@ internal static class SendWindow
             string colour = enough ? "#9be07a" : "#ff8060";
             s_costLines[i].text = $"<color={colour}>{PerchTiers.DisplayName(cost[i].Key)}  {have}/{cost[i].Value}</color>";
         }
+        // Requirements past the shown lines count as well, so one the player lacks keeps it off.
+        for (int i = CostLines; i < cost.Count; i++)
+        {
+            ItemDrop.ItemData item = PerchTiers.ItemData(cost[i].Key);
+            canPay = canPay && item != null && inventory.CountItems(item.m_shared.m_name, -1, true) >= cost[i].Value;
+        }
 
         s_upgrade.gameObject.SetActive(true);
         s_upgrade.interactable = canPay;

@@ -783,6 +783,12 @@ namespace RavenPost
                 string color = enough ? "#9be07a" : "#ff8060";
                 s_costLines[i].text = $"<color={color}>{PerchTiers.DisplayName(cost[i].Key)}  {have}/{cost[i].Value}</color>";
             }
+            // Requirements past the shown lines count as well, so one the player lacks keeps it off.
+            for (int i = CostLines; i < cost.Count; i++)
+            {
+                ItemDrop.ItemData item = PerchTiers.ItemData(cost[i].Key);
+                canAfford = canAfford && item != null && inventory.CountItems(item.m_shared.m_name) >= cost[i].Value;
+            }
             s_upgrade.gameObject.SetActive(true);
             s_upgrade.interactable = canAfford;
         }
