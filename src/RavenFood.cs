@@ -21,7 +21,7 @@ namespace RavenPost
         /// </summary>
         public static float SpeedFor(ItemDrop.ItemData item)
         {
-            if ((object)item == null)
+            if (item == null)
             {
                 return 0f;
             }
@@ -49,14 +49,14 @@ namespace RavenPost
         public static ItemDrop.ItemData BestFood(Inventory inventory)
         {
             ItemDrop.ItemData best = null;
-            var best_speed = 0f;
+            var bestSpeed = 0f;
             foreach (var item in inventory.GetAllItems())
             {
                 var speed = SpeedFor(item);
-                if (speed > best_speed && !item.m_equipped)
+                if (speed > bestSpeed && !item.m_equipped)
                 {
                     best = item;
-                    best_speed = speed;
+                    bestSpeed = speed;
                 }
             }
             return best;

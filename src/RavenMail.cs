@@ -130,7 +130,7 @@ namespace RavenPost
         public static PerchInfo FindSender(Letter letter)
         {
             PerchInfo best = null;
-            var best_distance = float.MaxValue;
+            var bestDistance = float.MaxValue;
             foreach (var perch in PostOffice.GetPerches())
             {
                 if (perch.Name != letter.From)
@@ -138,10 +138,10 @@ namespace RavenPost
                     continue;
                 }
                 var distance = Vector3.Distance(perch.Position, letter.FromPos);
-                if (distance < best_distance)
+                if (distance < bestDistance)
                 {
                     best = perch;
-                    best_distance = distance;
+                    bestDistance = distance;
                 }
             }
             return best;

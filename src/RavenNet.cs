@@ -54,7 +54,7 @@ namespace RavenPost
             s_onlineSince.Clear();
             s_scannedWorld = false;
             PostOffice.ResetForNewWorld();
-            rpc.Register(RpcRequestPerches, new System.Action<long>(OnRequestPerches));
+            rpc.Register(RpcRequestPerches, OnRequestPerches);
             rpc.Register<ZPackage>(RpcPerches, OnPerches);
             rpc.Register<ZDOID, ZDOID, ZPackage>(RpcDeliver, OnDeliver);
             rpc.Register<ZDOID, ZPackage>(RpcAddToInbox, OnAddToInbox);
@@ -262,9 +262,9 @@ namespace RavenPost
             DeliverMissed();
         }
 
-        private static System.Collections.Generic.HashSet<string> OnlineNames()
+        private static HashSet<string> OnlineNames()
         {
-            var names = new System.Collections.Generic.HashSet<string>();
+            var names = new HashSet<string>();
             if (Player.m_localPlayer)
             {
                 names.Add(Player.m_localPlayer.GetPlayerName());
