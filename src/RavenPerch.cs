@@ -111,16 +111,16 @@ namespace RavenPost
         {
             // Without a send time the flight length is unknown, so the longest lead is used.
             if (d.SentAt <= 0)
-                return 6f;
+                return RavenFlight.LandingSeconds;
             // Example: a 10 s flight gives 5 s of lead; a 2 s flight gives 1 s, which is raised to
             // 1.5 s; a 60 s flight is capped at 6 s.
-            return Mathf.Clamp((float)(d.ArriveAt - d.SentAt) * 0.5f, 1.5f, 6f);
+            return Mathf.Clamp((float)(d.ArriveAt - d.SentAt) * 0.5f, 1.5f, RavenFlight.LandingSeconds);
         }
 
         // ---- tiers ----------------------------------------------------------
 
         public int TierIndex
-            => Zdo == null ? 0 : Mathf.Clamp(Zdo.GetInt("ravenpost_tier", 0), 0, PerchTiers.Max);
+            => Zdo == null ? 0 : Mathf.Clamp(Zdo.GetInt(PerchTiers.TierKey, 0), 0, PerchTiers.Max);
 
         internal PerchTier Tier => PerchTiers.Get(TierIndex);
         /// <summary>
@@ -197,7 +197,7 @@ namespace RavenPost
                 inv.RemoveItem(PerchTiers.ItemData(req.Key).m_shared.m_name, req.Value);
 
             // Writing the ZDO lets other clients pick up the new tier through SyncTier.
-            Zdo.Set("ravenpost_tier", next.Index);
+            Zdo.Set(PerchTiers.TierKey, next.Index);
 
             // The tier is applied directly here, and SyncTier resizes the grid again on the next
             // tick because _appliedTier is not updated.
@@ -215,7 +215,7 @@ namespace RavenPost
         public string PerchName => Zdo == null ? "Raven Perch" : PostOffice.GetName(Zdo);
 
         // TextReceiver: lets players rename the perch.
-        public string GetText() => Zdo?.GetString("ravenpost_name", "") ?? "";
+        public string GetText() => Zdo?.GetString(PostOffice.NameKey, "") ?? "";
 
         public void SetText(string text)
         {
@@ -225,7 +225,7 @@ namespace RavenPost
             // The name is trimmed before saving. The perch cache is invalidated because other
             // perches show this name in their destination lists.
             text = (text ?? "").Trim();
-            Zdo.Set("ravenpost_name", text);
+            Zdo.Set(PostOffice.NameKey, text);
             PostOffice.InvalidatePerches();
         }
 
@@ -580,16 +580,16 @@ namespace RavenPost
 
         public string Draft
         {
-            get => Zdo?.GetString("ravenpost_draft", "") ?? "";
+            get => Zdo?.GetString(RavenMail.DraftKey, "") ?? "";
             set
             {
                 if (Zdo == null || !EnsureOwner(Player.m_localPlayer))
                     return;
                 string text = (value ?? "").Trim();
                 // Notes are capped at 200 characters after trimming.
-                if (text.Length > 200)
-                    text = text.Substring(0, 200);
-                Zdo.Set("ravenpost_draft", text);
+                if (text.Length > RavenMail.MaxNoteLength)
+                    text = text.Substring(0, RavenMail.MaxNoteLength);
+                Zdo.Set(RavenMail.DraftKey, text);
             }
         }
 
