@@ -474,11 +474,10 @@ namespace RavenPost
             Inventory inv = _container.GetInventory();
             List<ItemDrop.ItemData> cargo = inv.GetAllItems().ToList();
             string note = Draft;
-            // This is true when a non-empty note is present; lettersOnly below means there is no
-            // cargo.
-            bool letterOnly = (note?.Length ?? 0) > 0;
+            // lettersOnly below means there is no cargo.
+            bool hasNote = (note?.Length ?? 0) > 0;
 
-            if (cargo.Count == 0 && !letterOnly)
+            if (cargo.Count == 0 && !hasNote)
             {
                 player.Message(MessageHud.MessageType.Center, "Put some cargo in the perch or write a note first");
                 return;
@@ -544,7 +543,7 @@ namespace RavenPost
             RavenHistory.Add(Zdo, new FlightRecord
             {
                 Sent = true, SentAt = delivery.SentAt, ArriveAt = delivery.ArriveAt, OtherPerch = destination.Name,
-                Player = delivery.FromPlayer, Cargo = RavenHistory.Summarize(cargo), Letter = letterOnly
+                Player = delivery.FromPlayer, Cargo = RavenHistory.Summarize(cargo), Letter = hasNote
             });
             inv.RemoveAll();
             Draft = "";
@@ -569,11 +568,11 @@ namespace RavenPost
 
             RavenNet.BroadcastTakeOff(SeatPosition, destination.Position, seconds, overall);
 
-            string what = lettersOnly ? "Letter" : letterOnly ? "Raven and letter" : "Raven";
+            string what = lettersOnly ? "Letter" : hasNote ? "Raven and letter" : "Raven";
             player.Message(MessageHud.MessageType.Center,
                 what + " sent to " + destination.Name + " - arrives in " + PostOffice.FormatDuration(seconds));
             Plugin.Log.LogInfo($"Sent {cargo.Count} stack(s) from '{PerchName}' to '{destination.Name}', "
-                               + $"{Vector3.Distance(transform.position, destination.Position):0} m, {weight:0.#} weight, note {(letterOnly ? "yes" : "no")}, meal {RavenFood.FormatSpeed(speed)}, {seconds:0} s");
+                               + $"{Vector3.Distance(transform.position, destination.Position):0} m, {weight:0.#} weight, note {(hasNote ? "yes" : "no")}, meal {RavenFood.FormatSpeed(speed)}, {seconds:0} s");
         }
 
         // ---- notes and mailbox ------------------------------------------------

@@ -603,10 +603,9 @@ namespace RavenPost
             }
 
             bool limited = RavenPerch.FlightsLimited;
-            // Without a flight limit FlightsLeft is ignored, so the perch is never treated as
-            // overfed.
-            bool overfed = limited && s_perch.FlightsLeft <= 0;
-            string overfedWord = limited ? "\n<size=14>" + s_perch.FlightsStatus + "</size>" : "";
+            // Without a flight limit FlightsLeft is ignored, so the perch is never out of flights.
+            bool outOfFlights = limited && s_perch.FlightsLeft <= 0;
+            string flightsLine = limited ? "\n<size=14>" + s_perch.FlightsStatus + "</size>" : "";
 
             // A letter with nothing else in it takes no meal, and only counts against the
             // flight allowance when the setting says so.
@@ -615,9 +614,9 @@ namespace RavenPost
                 bool counts = Plugin.LettersCountAsFlights.Value;
                 float secs = s_perch.LetterSecondsTo(selected);
                 s_info.text = "Letter to " + selected.Name + ": " + PostOffice.FormatDuration(secs) +
-                              "\n<size=13>A letter alone needs no meal</size>" + (counts ? overfedWord : "");
+                              "\n<size=13>A letter alone needs no meal</size>" + (counts ? flightsLine : "");
                 // A lone letter is blocked only when letters count as flights and none are left.
-                s_send.interactable = !(counts && overfed);
+                s_send.interactable = !(counts && outOfFlights);
                 return;
             }
 
@@ -635,12 +634,12 @@ namespace RavenPost
 
             float seconds = s_perch.FlightSecondsTo(selected);
             s_info.text = "To " + selected.Name + ": " + PostOffice.FormatDuration(seconds) +
-                          "\n<size=13>" + verdict + "</size>" + mealsLine + overfedWord;
+                          "\n<size=13>" + verdict + "</size>" + mealsLine + flightsLine;
 
             // Cargo is blocked when the raven refuses to fly, it is too heavy, or the perch
             // has no flights left.
             s_send.interactable = (holding || writing) &&
-                                  (!holding || !(s_perch.RefusesToFly || tooHeavy || overfed));
+                                  (!holding || !(s_perch.RefusesToFly || tooHeavy || outOfFlights));
         }
 
         // Letters are stored oldest first, so newest first is the reverse order.
