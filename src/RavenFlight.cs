@@ -244,7 +244,7 @@ namespace RavenPost
                 float angle = t * Mathf.PI * 2f;
                 float radius = Mathf.Lerp(0.5f, 3f, t);
                 Vector3 radial = Quaternion.LookRotation(_heading) * new Vector3(Mathf.Sin(angle), 0f, -Mathf.Cos(angle)) * radius;
-                position = _origin + radial + Vector3.up * (_age * ClimbSpeed * FadeSeconds);
+                position = _origin + radial + Vector3.up * (_age * ClimbSpeed * 1.5f);
                 travelDir = Quaternion.LookRotation(_heading) * new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
             }
             else
@@ -253,8 +253,8 @@ namespace RavenPost
                 // The cruise starts from a point near the end of the spiral, and the height
                 // reached while circling is carried over so the path continues on from it.
                 position = _origin
-                            + Quaternion.LookRotation(_heading) * new Vector3(0f, 0f, -CircleSeconds) // start of cruise
-                            + Vector3.up * (_circleSeconds * ClimbSpeed * FadeSeconds)
+                            + Quaternion.LookRotation(_heading) * new Vector3(0f, 0f, -3f) // start of cruise
+                            + Vector3.up * (_circleSeconds * ClimbSpeed * 1.5f)
                             + _heading * (t * _cruiseSpeed)
                             + Vector3.up * (t * ClimbSpeed);
                 travelDir = _heading;
