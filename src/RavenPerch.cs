@@ -474,7 +474,6 @@ namespace RavenPost
             Inventory inv = _container.GetInventory();
             List<ItemDrop.ItemData> cargo = inv.GetAllItems().ToList();
             string note = Draft;
-            // lettersOnly below means there is no cargo.
             bool hasNote = (note?.Length ?? 0) > 0;
 
             if (cargo.Count == 0 && !hasNote)
